@@ -87,9 +87,9 @@ namespace Microsoft.Speech.Tools.AppDev
         /// <param name="indexAvailableCallBack"></param>
         public void StartBuffering(Action<IBufferedWindowReaderSerial<T>, IBufferedWindowReaderIndex> indexAvailableCallBack)
         {
-            // The callback must be non-null. It is invoked at once on the calling thread with
-            // index 0, not at end.
-            indexAvailableCallBack(this, new BufferedWindowReaderIndex(0, false, null));
+            // The callback must be non-null. It is invoked at once on the calling thread with the
+            // index of the last whole object in the overflow stream, at end.
+            indexAvailableCallBack(this, new BufferedWindowReaderIndex(OverflowStream.Length / ObjectSize - 1, true, null));
         }
 
         #endregion private methods

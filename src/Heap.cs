@@ -57,5 +57,31 @@ namespace Microsoft.Speech.Tools.AppDev
             numElements--;
             this.Heapify();
         }
+
+        /// <summary>
+        /// Restores min-heap order over the first Count elements by sifting slot 0 down.
+        /// </summary>
+        private void Heapify()
+        {
+            T root = tarray[0];
+            int parent = 0;
+            int child = 1;
+            while (child < numElements)
+            {
+                // The smaller of the two children moves up while it is smaller than the root.
+                if (child + 1 < numElements && tarray[child + 1].CompareTo(tarray[child]) < 0)
+                {
+                    child++;
+                }
+                if (tarray[child].CompareTo(root) >= 0)
+                {
+                    break;
+                }
+                tarray[parent] = tarray[child];
+                parent = child;
+                child = 2 * parent + 1;
+            }
+            tarray[parent] = root;
+        }
     }
 }

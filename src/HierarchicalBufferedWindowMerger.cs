@@ -147,8 +147,8 @@ namespace Microsoft.Speech.Tools.AppDev
                 // If there are no paused readers then its a non-issue; just set this.pauseAtLevel = 0
                 foreach (var pausedReader in this.pausedReaders)
                 {
-                    // AddToNextLevel decrements PendingCount, so this is balanced only when each
-                    // paused reader came from a counted merge at that level.
+                    // AddToNextLevel decrements PendingCount once per paused reader; a lone chunk
+                    // was counted when it was paused, like each merge at that level.
                     this.AddToNextLevel(pausedReader, this.pauseAtLevel-1);
                 }
                 this.pauseAtLevel = 0; // mark it as unpaused
@@ -285,6 +285,7 @@ namespace Microsoft.Speech.Tools.AppDev
                         {
                             logger.LogMessage("Adding ngram to PausedReaders (loner case) " + DateTime.Now.ToString());
                             pausedReaders.Add(chunkToMerge);
+                            currentMergeLevel.PendingCount++;
                             MergeCompleteEventArgs eArgs1 = new MergeCompleteEventArgs(pausedReaders, tmpStreamNames, state);
                             // Raise the merge completed event
                             logger.LogMessage("Hierarchical merge callback at paused level." + DateTime.Now.ToString());
@@ -386,6 +387,7 @@ namespace Microsoft.Speech.Tools.AppDev
                             {
                                 logger.LogMessage("Adding finalPausedReader to PausedReaders " + DateTime.Now.ToString());
                                 pausedReaders.Add(this.finalPausedReader);
+                                currMergeLevel.PendingCount++;
                                 this.finalPausedReader = null;
                             }
                             MergeCompleteEventArgs eArgs1 = new MergeCompleteEventArgs(pausedReaders, tmpStreamNames, this.state);
