@@ -1,7 +1,7 @@
+using System;
+
 namespace Microsoft.Speech.Tools.AppDev
 {
-    using System;
-
     /// <summary>
     /// The logger every class of this library writes to; the caller supplies it.
     /// </summary>
