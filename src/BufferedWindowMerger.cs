@@ -303,7 +303,7 @@ namespace Microsoft.Speech.Tools.AppDev
 
                         read1Ready = availableIndex1 >= currentIndex1 || eof1;
                         read2Ready = availableIndex2 >= currentIndex2 || eof2;
-                        writerReady = writeAvailableIndex >= currentWriteIndex;
+                        writerReady = availableWriteIndex >= currentWriteIndex;
 
                     } while (read1Ready && read2Ready && writerReady);
                 }

@@ -28,6 +28,7 @@ namespace Microsoft.Speech.Tools.AppDev
         Action<IBufferedWindowReader<T>, IBufferedWindowReaderIndex> indexAvailableCallBack = null;
         MemoryChunk<byte> initialBufferChunk = null;
         volatile bool isDisposed = false;
+        volatile Exception error = null;
 
         public BufferedWindowReader(Stream overflowStream, IMemoryAllocator<byte> memoryAllocator, int objectSize, IAppDevToolsLog logger) 
         {
@@ -152,6 +153,12 @@ namespace Microsoft.Speech.Tools.AppDev
                     }
                     else
                     {
+                        // A failed background read is thrown to the blocked reader, as no more
+                        // data will come.
+                        if (error != null)
+                        {
+                            throw error;
+                        }
                         // In blocking mode, end of data disposes the reader and returns 0. Any
                         // later call throws "disposed".
                         if (eof)
@@ -277,10 +284,11 @@ namespace Microsoft.Speech.Tools.AppDev
         {
             lock (lockObject)
             {
+                error = ex;
                 if (isBuffering)
                 {
                     isBuffering = false;
-                    Monitor.Pulse(lockObject);
+                    Monitor.PulseAll(lockObject);
                 }
             }
             // Errors are reported as index -1 with EOF true. No further read is queued after this.
@@ -315,7 +323,7 @@ namespace Microsoft.Speech.Tools.AppDev
                         // remaining objects.
                         availableEndIndex += BufferChunk.StreamOnBuffer.Length / ObjectSize;
                         isBuffering = false;
-                        Monitor.Pulse(lockObject);
+                        Monitor.PulseAll(lockObject);
                     }
 
                     // Raised after the lock is released, on the thread that completed the read.

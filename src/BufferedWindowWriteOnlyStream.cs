@@ -79,12 +79,18 @@ namespace Microsoft.Speech.Tools.AppDev
         #region system.io.stream override methods
 
         /// <summary>
-        /// Starts an asynchronous flush and blocks until a callback reports FlushComplete. The
-        /// writer disposes itself when the flush completes, closing the overflow stream, so no
+        /// Starts an asynchronous flush and blocks until a callback reports FlushComplete, or
+        /// throws the error a callback reports. The writer disposes itself when the flush completes, closing the overflow stream, so no
         /// Write can follow a Flush.
         /// </summary>
         public override void Flush()
         {
+            if (!isIndexAvailableCallBackRegistered)
+            {
+                // Nothing was written yet; registering fetches the chunks and lets the flush
+                // report its completion.
+                RegisterIndexAvailableCallBack(null);
+            }
             bufferedStreamWindowWriter.FlushAsynchronus();
             lock (lockObject)
             {
@@ -92,6 +98,10 @@ namespace Microsoft.Speech.Tools.AppDev
                 {
                     while (!index.FlushComplete)
                     {
+                        if (index.Error != null)
+                        {
+                            throw index.Error;
+                        }
                         logger.LogMessage("oops we have to BLOCK; waiting for flush to complete ");
                         System.Threading.Monitor.Wait(lockObject);
                     }
@@ -132,6 +142,11 @@ namespace Microsoft.Speech.Tools.AppDev
                     // while both chunks are full and a background write is pending.
                     while (CurrentIndex > index.AvailableEndIndex)
                     {
+                        // A failed background write is thrown; the index would stay at -1.
+                        if (index.Error != null)
+                        {
+                            throw index.Error;
+                        }
                         logger.LogMessage("oops we have to BLOCK; This message is OK if it shows up only a few times. If this stream is being passed to StreamWriter, consider increasing line length buffer before calling WriteLine "
                             + Environment.StackTrace);
                         System.Threading.Monitor.Wait(lockObject);

@@ -58,8 +58,8 @@ namespace Microsoft.Speech.Tools.AppDev
         public object State { get; set; }
 
         /// <summary>
-        /// Returns the number of bytes written and advances CurrentIndex by that count, so
-        /// CurrentIndex counts bytes rather than objects.
+        /// Returns what WriteToStream returns and advances CurrentIndex by it, so a record that
+        /// returns 1 makes CurrentIndex count objects, as availableEndIndex does.
         /// </summary>
         public int WriteObject(T obj)
         {
@@ -114,11 +114,13 @@ namespace Microsoft.Speech.Tools.AppDev
             if (!isDisposed)
             {
                 isDisposed = true;
+                // Chunks are cleared before they go back, so the pool drops them instead of
+                // handing out a cleared chunk. A writer that never registered has none.
+                if (CurrChunk != null) CurrChunk.Dispose();
+                if (BufferChunk != null) BufferChunk.Dispose();
                 MemoryAllocator.ReturnChunk(CurrChunk);
                 MemoryAllocator.ReturnChunk(BufferChunk);
-                CurrChunk.Dispose();
                 CurrChunk = null;
-                BufferChunk.Dispose();
                 BufferChunk = null;
                 if (OverflowStream != null)
                 {

@@ -50,7 +50,9 @@ namespace Microsoft.Speech.Tools.AppDev
                 }
                 else
                 {
-                    // A gzip stream works in one direction only, so ReadWrite access is refused.
+                    // A gzip stream works in one direction only, so ReadWrite access is refused,
+                    // and the stream already opened is closed.
+                    ret.Dispose();
                     throw new ToolsException("Gzip stream cannot be opened for ReadWrite");
                 }
             }

@@ -56,7 +56,16 @@ namespace Microsoft.Speech.Tools.AppDev
             // empty.
             if (access == FileAccess.Write && lengthEstimate > 0)
             {
-                FromStream.SetLength(lengthEstimate);
+                try
+                {
+                    FromStream.SetLength(lengthEstimate);
+                }
+                catch
+                {
+                    // The file is closed before the error goes on, so no handle stays open.
+                    FromStream.Dispose();
+                    throw;
+                }
             }
 
             return FromStream;

@@ -85,6 +85,12 @@ namespace Microsoft.Speech.Tools.AppDev
                         }
                         if (atleastOneDataFileWasFound == false)
                         {
+                            // The streams opened for earlier lines are closed, as the caller
+                            // never gets them.
+                            foreach (InputFileList.Data opened in retVal)
+                            {
+                                opened.DataStreams.ForEach(stream => stream.Dispose());
+                            }
                             throw new ToolsException(string.Format("Invalid file path" +
                                 " - a valid source file does not exist at {0} .", dataFilePath));
                         }

@@ -229,15 +229,15 @@ namespace Microsoft.Speech.Tools.AppDev
         /// </summary>
         public void ReturnChunk(MemoryChunk<T> memoryChunk)
         {
-            // After Dispose, returned chunks are dropped instead of kept in the pool.
-            if (isDisposed)
-            {
-                return;
-            }
             if (memoryChunk != null && memoryChunk.TArray != null)
             {
                 lock (lockObject)
                 {
+                    // After Dispose, returned chunks are dropped instead of kept in the pool.
+                    if (isDisposed)
+                    {
+                        return;
+                    }
                     memorychunkList.AddLast(memoryChunk);
                 }
             }

@@ -166,15 +166,22 @@ namespace Microsoft.Speech.Tools.AppDev
                 T this_m = getTmpObjInstance();
                 QuickSort(0, count - 1, this_i, this_j, this_m, comparer);
                 MakeSortedArrayUnique(this_i, this_j, comparer);
-                if (sortCompleteCallBack != null)
-                {
-                    sortCompleteCallBack(this, null, state);
-                }
             }
             catch (Exception e)
             {
-                // Without a callback an exception here throws a NullReferenceException instead.
+                // Without a callback the error is thrown to the caller.
+                if (sortCompleteCallBack == null)
+                {
+                    throw;
+                }
                 sortCompleteCallBack(this, e, state);
+                return;
+            }
+            // Called after the try, so an exception from the callback itself is not passed back
+            // to it.
+            if (sortCompleteCallBack != null)
+            {
+                sortCompleteCallBack(this, null, state);
             }
         }
 

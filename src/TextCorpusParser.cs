@@ -134,6 +134,7 @@ namespace Microsoft.Speech.Tools.AppDev
             }
 
             this.textCorpusStreams = textCorpusStreams;
+            this.dataStreamToProcess = 0;
             this.logger = logger;
             this.memoryBufferSize = memoryBufferSize;
 
@@ -188,12 +189,13 @@ namespace Microsoft.Speech.Tools.AppDev
                     throw new ArgumentException("inputStreamCompressionAlgo is unknown");
             }
 
+            // The index moves on before buffering starts, because a short stream may be read to
+            // its end, and the next one begun, before StartBuffering returns; the state text
+            // above still used this stream's own position.
+            this.dataStreamToProcess++;
             // Buffering starts only after the reader is in place, because the callback may queue
             // DoWork, which reads through this.streamReader at once.
             this.bufferedWindowReadOnlyStream.StartBuffering(this.ReadIndexAvailableCallBackMethod);
-            // The index moves on after buffering has started, so the state text above still used
-            // this stream's own position.
-            this.dataStreamToProcess++;
         }
 
         /// <summary>
@@ -235,8 +237,12 @@ namespace Microsoft.Speech.Tools.AppDev
         private void ReportError(Exception error)
         {
             this.parseLineCallBack(null, error);
-            // Clearing the flag lets a later index notification start a new worker.
-            this.isWorking = false;
+            // Clearing the flag lets a later index notification start a new worker; it is cleared
+            // under the lock that notification takes.
+            lock (this.lockObject)
+            {
+                this.isWorking = false;
+            }
         }
 
         /// <summary>
@@ -291,8 +297,10 @@ namespace Microsoft.Speech.Tools.AppDev
                         // This means that we have reached the end of the data stream
                         if (line == null)
                         {
-                            // The flag is cleared before moving on so the next stream's first
-                            // notification can queue a fresh worker.
+                            // The finished stream's reader is closed, and the flag is cleared
+                            // before moving on so the next stream's first notification can queue
+                            // a fresh worker.
+                            this.streamReader.Dispose();
                             this.isWorking = false;
                             this.ProcessNextDataStream();
                             return;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Example;
 using Xunit;
 
@@ -52,6 +53,33 @@ namespace Microsoft.Speech.Tools.AppDev.Tests
         }
 
         [Fact]
+        public void BlockingReaderThrowsAFailedReadInsteadOfWaiting()
+        {
+            BufferedWindowReader<CountRecord> reader = new BufferedWindowReader<CountRecord>(
+                new GatedStream(Support.Bytes(new[] { 1 })) { Fail = true }, Support.SmallChunks(), 8, Support.Log);
+            reader.SupportBlockingRead = true;
+            reader.StartBuffering(null);
+            Assert.IsType<IOException>(Support.Thrown(() => reader.ReadObject(new CountRecord())));
+        }
+
+        [Fact]
+        public void TwoWaitingBlockingReadsAreBothWokenByOneBufferedChunk()
+        {
+            GatedStream stream = new GatedStream(Support.Bytes(new[] { 1, 2 }));
+            stream.Gate.Reset();
+            BufferedWindowReader<CountRecord> reader = new BufferedWindowReader<CountRecord>(stream, Support.SmallChunks(), 8, Support.Log);
+            reader.SupportBlockingRead = true;
+            reader.StartBuffering(null);
+            CountRecord[] records = { new CountRecord(), new CountRecord() };
+            Task[] reads = records.Select(record => Task.Factory.StartNew(() => reader.ReadObject(record), TaskCreationOptions.LongRunning)).ToArray();
+            // Both reads are left time to wait before the chunk arrives.
+            Thread.Sleep(300);
+            stream.Gate.Set();
+            Assert.True(Task.WaitAll(reads, Support.Timeout), "timed out");
+            Assert.Equal(new[] { 1, 2 }, records.Select(record => record.Value).OrderBy(v => v));
+        }
+
+        [Fact]
         public void WriteOnlyThenReadOnlyStreamsRoundTripBytesAndLines()
         {
             MemoryStreamFactory factory = new MemoryStreamFactory();
@@ -85,6 +113,18 @@ namespace Microsoft.Speech.Tools.AppDev.Tests
                 }
                 Assert.Equal(lines, read);
             }
+
+            // Disposed unwritten, the stream still flushes and closes, leaving an empty stream.
+            new BufferedWindowWriteOnlyStream(factory.GetStream("empty", FileMode.CreateNew, FileAccess.Write, FileShare.None, 0, true, 0), Support.SmallChunks(), Support.Log).Dispose();
+            Assert.Equal(0, factory.GetStream("empty", FileMode.Open, FileAccess.Read, FileShare.Read, 0, true, 0).Length);
+        }
+
+        [Fact]
+        public void WriteOnlyStreamThrowsAFailedWriteInsteadOfWaiting()
+        {
+            Stream stream = new BufferedWindowWriteOnlyStream(new GatedStream(new byte[1000]) { Fail = true }, Support.SmallChunks(), Support.Log);
+            Assert.IsType<IOException>(Support.Thrown(() => stream.Write(new byte[1000], 0, 1000)));
+            Assert.IsType<IOException>(Support.Thrown(() => stream.Flush()));
         }
     }
 }

@@ -108,6 +108,10 @@ namespace Microsoft.Speech.Tools.AppDev.Tests
             List<string> expected = Support.Merged(keyLists);
             Assert.Equal(expected.Count, merger.TotalMergedCount);
             Assert.Equal(expected, Support.Records(new MemoryStream(chunk.TArray, 0, expected.Count * 8)));
+
+            // Disposing the merger leaves no cleared chunk in the pool for the next user.
+            merger.Dispose();
+            Assert.NotNull(manager.GetAllocator(2, false, false).GetChunk().TArray);
         }
     }
 }

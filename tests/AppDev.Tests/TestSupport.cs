@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using Example;
 using Xunit;
 
@@ -96,11 +97,56 @@ namespace Microsoft.Speech.Tools.AppDev.Tests
             Assert.True(done.Wait(Timeout), "timed out");
         }
 
+        /// <summary>
+        /// Runs the action on another thread and returns what it throws, or null; fails if it
+        /// has not ended within the timeout.
+        /// </summary>
+        public static Exception Thrown(Action action)
+        {
+            Task task = Task.Run(action);
+            Assert.True(Task.WaitAny(new[] { task }, Timeout) == 0, "timed out");
+            return task.Exception == null ? null : task.Exception.InnerException;
+        }
+
         public static string TempFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "appdev-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
+        }
+    }
+
+    /// <summary>
+    /// A memory stream whose reads wait until Gate is set, and whose reads and writes throw once
+    /// Fail is set.
+    /// </summary>
+    public class GatedStream : MemoryStream
+    {
+        public GatedStream(byte[] bytes) : base(bytes)
+        {
+        }
+
+        public ManualResetEventSlim Gate { get; } = new ManualResetEventSlim(true);
+
+        public bool Fail { get; set; }
+
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            this.Gate.Wait();
+            if (this.Fail)
+            {
+                throw new IOException("read failed");
+            }
+            return base.Read(buffer, offset, count);
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            if (this.Fail)
+            {
+                throw new IOException("write failed");
+            }
+            base.Write(buffer, offset, count);
         }
     }
 }
