@@ -80,8 +80,8 @@ namespace Microsoft.Speech.Tools.AppDev
 
         /// <summary>
         /// Starts an asynchronous flush and blocks until a callback reports FlushComplete, or
-        /// throws the error a callback reports. The writer disposes itself when the flush completes, closing the overflow stream, so no
-        /// Write can follow a Flush.
+        /// throws the error a callback reports. The writer disposes itself when the flush
+        /// completes, closing the overflow stream, so no Write can follow a Flush.
         /// </summary>
         public override void Flush()
         {
