@@ -23,19 +23,19 @@ namespace Microsoft.Speech.Tools.AppDev
             bool useAsync, long lengthEstimate)
         {
             string fullPath = Path.Combine(workingDirectory, streamName);
-            FileStream FromStream = null;
+            FileStream fileStream = null;
 
             var retryCnt = 0;
             Exception lastException = null;
             // Up to five attempts with a five second pause after each failure; the last error is
             // rethrown if all five fail.
-            while (FromStream == null && retryCnt < 5)
+            while (fileStream == null && retryCnt < 5)
             {
                 retryCnt++;
                 lastException = null;
                 try
                 {
-                    FromStream = new FileStream(fullPath, mode, access, share, bufferSize, useAsync);
+                    fileStream = new FileStream(fullPath, mode, access, share, bufferSize, useAsync);
                 }
                 catch (FileNotFoundException)
                 {
@@ -58,17 +58,17 @@ namespace Microsoft.Speech.Tools.AppDev
             {
                 try
                 {
-                    FromStream.SetLength(lengthEstimate);
+                    fileStream.SetLength(lengthEstimate);
                 }
                 catch
                 {
                     // The file is closed before the error goes on, so no handle stays open.
-                    FromStream.Dispose();
+                    fileStream.Dispose();
                     throw;
                 }
             }
 
-            return FromStream;
+            return fileStream;
         }
 
         public void DeleteStream(string streamName)

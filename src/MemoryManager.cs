@@ -429,16 +429,16 @@ namespace Microsoft.Speech.Tools.AppDev
             /// </summary>
             public void CopyTo(IMemoryAllocator<U> otherMemoryAllocator)
             {
-                MemoryAllocator<U> ontherAllocator = otherMemoryAllocator as MemoryAllocator<U>;
-                if (ontherAllocator != null)
+                MemoryAllocator<U> otherAllocator = otherMemoryAllocator as MemoryAllocator<U>;
+                if (otherAllocator != null)
                 {
-                    ontherAllocator.chunkReturnedNotifier = this.chunkReturnedNotifier;
-                    ontherAllocator.chunksAllocated = this.chunksAllocated;
-                    ontherAllocator.IsMaxChunksEnforced = this.IsMaxChunksEnforced;
-                    ontherAllocator.MaxChunksToAllocate = this.MaxChunksToAllocate;
-                    ontherAllocator.memoryManager = this.memoryManager;
-                    ontherAllocator.ShareChunks = this.ShareChunks;
-                    ontherAllocator.state = this.state;
+                    otherAllocator.chunkReturnedNotifier = this.chunkReturnedNotifier;
+                    otherAllocator.chunksAllocated = this.chunksAllocated;
+                    otherAllocator.IsMaxChunksEnforced = this.IsMaxChunksEnforced;
+                    otherAllocator.MaxChunksToAllocate = this.MaxChunksToAllocate;
+                    otherAllocator.memoryManager = this.memoryManager;
+                    otherAllocator.ShareChunks = this.ShareChunks;
+                    otherAllocator.state = this.state;
                 }
             }
         }

@@ -372,15 +372,15 @@ namespace Microsoft.Speech.Tools.AppDev
 
             public void CopyTo(IMemoryAllocator<U> otherMemoryAllocator)
             {
-                MemoryAllocatorSerial<U> ontherAllocator = otherMemoryAllocator as MemoryAllocatorSerial<U>;
-                if (ontherAllocator != null)
+                MemoryAllocatorSerial<U> otherAllocator = otherMemoryAllocator as MemoryAllocatorSerial<U>;
+                if (otherAllocator != null)
                 {
-                    ontherAllocator.chunksAllocated = this.chunksAllocated;
-                    ontherAllocator.IsMaxChunksEnforced = this.IsMaxChunksEnforced;
-                    ontherAllocator.MaxChunksToAllocate = this.MaxChunksToAllocate;
-                    ontherAllocator.memoryManager = this.memoryManager;
-                    ontherAllocator.ShareChunks = this.ShareChunks;
-                    ontherAllocator.state = this.state;
+                    otherAllocator.chunksAllocated = this.chunksAllocated;
+                    otherAllocator.IsMaxChunksEnforced = this.IsMaxChunksEnforced;
+                    otherAllocator.MaxChunksToAllocate = this.MaxChunksToAllocate;
+                    otherAllocator.memoryManager = this.memoryManager;
+                    otherAllocator.ShareChunks = this.ShareChunks;
+                    otherAllocator.state = this.state;
                 }
             }
 
