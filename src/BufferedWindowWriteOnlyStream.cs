@@ -94,17 +94,14 @@ namespace Microsoft.Speech.Tools.AppDev
             bufferedStreamWindowWriter.FlushAsynchronus();
             lock (lockObject)
             {
-                lock (lockObject)
+                while (!index.FlushComplete)
                 {
-                    while (!index.FlushComplete)
+                    if (index.Error != null)
                     {
-                        if (index.Error != null)
-                        {
-                            throw index.Error;
-                        }
-                        logger.LogMessage("oops we have to BLOCK; waiting for flush to complete ");
-                        System.Threading.Monitor.Wait(lockObject);
+                        throw index.Error;
                     }
+                    logger.LogMessage("oops we have to BLOCK; waiting for flush to complete ");
+                    System.Threading.Monitor.Wait(lockObject);
                 }
             }
         }

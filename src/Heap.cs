@@ -2,7 +2,7 @@ using System;
 
 namespace Microsoft.Speech.Tools.AppDev
 {
-    public partial class Heap<T> where T : IComparable<T>
+    public class Heap<T> where T : IComparable<T>
     {
         private T[] tarray;
         private int numElements;

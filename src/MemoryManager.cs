@@ -251,7 +251,7 @@ namespace Microsoft.Speech.Tools.AppDev
                 {
                     // Removes one entry equal to this allocator's maximum; equal requests from
                     // other allocators are interchangeable, so the largest stays correct.
-                    bool res = sharedChunksRequested.Remove(allocator.MaxChunksToAllocate);
+                    sharedChunksRequested.Remove(allocator.MaxChunksToAllocate);
                 }
                 else
                 {

@@ -231,7 +231,7 @@ namespace Microsoft.Speech.Tools.AppDev
             {
                 // Removes one matching entry; equal requests are interchangeable, so the maximum
                 // stays correct.
-                bool res = sharedChunksRequested.Remove(allocator.MaxChunksToAllocate);
+                sharedChunksRequested.Remove(allocator.MaxChunksToAllocate);
             }
             else
             {
