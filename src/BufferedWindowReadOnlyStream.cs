@@ -4,7 +4,7 @@ using System.IO;
 namespace Microsoft.Speech.Tools.AppDev
 {
     /// <summary>
-    /// This class wraps BufferedStreamWindowReader by overriding Read (as well as all the Write and other methods which throw NotImplementedException). 
+    /// This class wraps BufferedWindowReader by overriding Read (as well as all the Write and other methods which throw NotImplementedException). 
     /// </summary>
     public class BufferedWindowReadOnlyStream : Stream, IStreamable, IBufferedWindowReader<IStreamable>
     {
@@ -41,11 +41,11 @@ namespace Microsoft.Speech.Tools.AppDev
         
         #endregion System.IO.Stream override methods
 
-        #region impolement IStreamable methods
+        #region implement IStreamable methods
 
         public int ObjectSize { get { return 1; } }
 
-        #endregion impolement IStreamable methods
+        #endregion implement IStreamable methods
 
         #region implement IBufferedWindowReader methods
 

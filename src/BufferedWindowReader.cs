@@ -58,7 +58,7 @@ namespace Microsoft.Speech.Tools.AppDev
 
         /// <summary>
         /// This public property represents management of an in memory buffer by a previous buffer in-line within an async operation.
-        /// In essence it is a way for a preceeding buffered read to signal to a BufferedReadyWindow that the caller buffer is already setup and has some data;
+        /// In essence it is a way for a preceeding buffered read to signal to a BufferedWindowReader that the caller buffer is already setup and has some data;
         /// if this value is set, it is used as the first buffer and must be set before StartBuffering is called.
         /// </summary>
         public MemoryChunk<byte> InitialBufferChunk

@@ -30,7 +30,7 @@ namespace Microsoft.Speech.Tools.AppDev
         }
 
         /// <summary>
-        /// This is a no-op; defined only to conform to IBufferedWindowBase pattern
+        /// This is a no-op; defined only to conform to the BufferedWindowReader pattern
         /// </summary>
         public bool SupportBlockingRead { get; set; }
 

@@ -4,7 +4,7 @@ using System.IO;
 namespace Microsoft.Speech.Tools.AppDev
 {
     /// <summary>
-    /// This class wraps BufferedStreamWindowWriter by overriding Write (as well as all the Read and other methods which throw NotImplementedException). 
+    /// This class wraps BufferedWindowWriter by overriding Write (as well as all the Read and other methods which throw NotImplementedException). 
     /// </summary>
     public class BufferedWindowWriteOnlyStream : Stream, IStreamable, IBufferedWindowWriter<IStreamable>
     {
@@ -49,12 +49,12 @@ namespace Microsoft.Speech.Tools.AppDev
 
         #endregion System.IO.Stream override methods
 
-        #region impolement IBufferedWindowWriter methods
+        #region implement IBufferedWindowWriter methods
         public long CurrentIndex { get { return this.bufferedStreamWindowWriter.CurrentIndex; } }
         public Object State { get; set; }
         #endregion implement IBufferedWindowWriter methods
 
-        #region impolement IStreamable methods
+        #region implement IStreamable methods
 
         public int ObjectSize { get { return 1; } }
 
@@ -63,7 +63,7 @@ namespace Microsoft.Speech.Tools.AppDev
             bufferedStreamWindowWriter.FlushAsynchronus();
         }
 
-        #endregion impolement IStreamable methods
+        #endregion implement IStreamable methods
 
         #region implement IBufferedWindowWriter methods
 

@@ -186,7 +186,7 @@ namespace Microsoft.Speech.Tools.AppDev
                     {
                         if (flushInProgress)
                         {
-                            //future requests for flushserasynchronus start a new set
+                            //future requests for FlushAsynchronus start a new set
                             flushComplete = true;
                             flushRequested = false;
                             flushInProgress = false;
