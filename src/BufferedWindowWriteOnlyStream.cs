@@ -17,7 +17,7 @@ namespace Microsoft.Speech.Tools.AppDev
         /// </summary>
         IBufferedWindowWriterIndex index = new BufferedWindowWriterIndex(-1, false, null);
         object lockObject = new object();
-        byte[] bufferToFill;
+        byte[] bufferToWrite;
         int offset;
         int count;
         bool isIndexAvailableCallBackRegistered = false;
@@ -126,7 +126,7 @@ namespace Microsoft.Speech.Tools.AppDev
                 // non-null check passes even with a null user callback.
                 RegisterIndexAvailableCallBack(null);
             }
-            bufferToFill = buffer;
+            bufferToWrite = buffer;
             this.offset = offset;
             this.count = count;
             // WriteObject copies only as much as fits in the current chunk, so this loops until
@@ -173,7 +173,7 @@ namespace Microsoft.Speech.Tools.AppDev
             // pass.
             int bytesWritten = (int)(stream.Length - stream.Position);
             bytesWritten = (count < bytesWritten) ? count : bytesWritten; //don't write more than is in caller buffer or room left in stream
-            stream.Write(bufferToFill, offset, bytesWritten);
+            stream.Write(bufferToWrite, offset, bytesWritten);
             return bytesWritten;
         }
 
